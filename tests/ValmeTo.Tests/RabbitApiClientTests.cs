@@ -10,12 +10,7 @@ public sealed class RabbitApiClientTests(RabbitStub stub)
 {
     private readonly RabbitApiClient _api = new();
 
-    private async Task<AuthResult> SignUpAsync(string password = "secret1")
-    {
-        var email = $"user{Guid.NewGuid():N}@example.com";
-        await _api.SendRegisterCodeAsync(email);
-        return await _api.RegisterAsync(email, password, await stub.CodeFor(email, "register"));
-    }
+    private Task<AuthResult> SignUpAsync() => stub.SignUpAsync(_api);
 
     [Fact]
     public async Task Account_registers_logs_in_resets_and_changes_the_password()

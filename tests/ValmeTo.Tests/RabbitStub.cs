@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using ValmeTo.Windows.Models;
+using ValmeTo.Windows.Services;
 using Xunit;
 
 namespace ValmeTo.Tests;
@@ -68,6 +70,14 @@ public sealed class RabbitStub : IAsyncLifetime
             await Task.Delay(100);
         }
         throw new TimeoutException("no code printed for " + email);
+    }
+
+    /// <summary>A new account, registered with the code that the stub printed.</summary>
+    public async Task<AuthResult> SignUpAsync(RabbitApiClient api)
+    {
+        var email = $"user{Guid.NewGuid():N}@example.com";
+        await api.SendRegisterCodeAsync(email);
+        return await api.RegisterAsync(email, "secret1", await CodeFor(email, "register"));
     }
 
     /// <summary>Stands in for the payment provider's confirmation, as the stub's test call does.</summary>
