@@ -118,7 +118,8 @@ public sealed class RabbitApiClient
         return JsonSerializer.Deserialize<T>(text, Json) ?? throw new InvalidOperationException("服务器返回了空数据。");
     }
 
-    private static string? ErrorMessage(string text)
+    /// <summary>The message of a {"message": ...} error body, or null when it has none.</summary>
+    internal static string? ErrorMessage(string text)
     {
         try
         {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ValmeTo.Windows.Services;
@@ -162,7 +161,8 @@ public sealed class SingBoxService : IDisposable
             attempt.CancelAfter(1000);
             try
             {
-                using var response = await Http.SendAsync(Request(controller + "/version", secret), attempt.Token);
+                using var request = Request(controller + "/version", secret);
+                using var response = await Http.SendAsync(request, attempt.Token);
                 if (response.IsSuccessStatusCode) return;
             }
             catch (HttpRequestException)
@@ -183,7 +183,8 @@ public sealed class SingBoxService : IDisposable
         string text;
         try
         {
-            using var response = await Http.SendAsync(Request(url, secret), ct);
+            using var request = Request(url, secret);
+            using var response = await Http.SendAsync(request, ct);
             text = await response.Content.ReadAsStringAsync(ct);
             if (response.IsSuccessStatusCode) return JsonNode.Parse(text)?["delay"]?.GetValue<long>() ?? 0;
         }
@@ -192,9 +193,8 @@ public sealed class SingBoxService : IDisposable
             throw new InvalidOperationException("代理联网验证失败：" + ex.Message);
         }
 
-        string? message = null;
-        try { message = (string?)JsonNode.Parse(text)?["message"]; } catch (JsonException) { }
-        throw new InvalidOperationException("代理联网验证失败：" + (string.IsNullOrWhiteSpace(message) ? text : message));
+        // The clash API answers errors as {"message": ...}, the same shape as the Rabbit API's.
+        throw new InvalidOperationException("代理联网验证失败：" + (RabbitApiClient.ErrorMessage(text) ?? text));
     }
 
     private static HttpRequestMessage Request(string url, string secret)

@@ -22,11 +22,7 @@ public sealed class RabbitStub : IAsyncLifetime
 
     public RabbitStub()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        BaseAddress = $"http://127.0.0.1:{port}";
+        BaseAddress = $"http://127.0.0.1:{FreePort()}";
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "RabbitApi.dll"), "--urls", BaseAddress },
@@ -39,6 +35,16 @@ public sealed class RabbitStub : IAsyncLifetime
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         Environment.SetEnvironmentVariable("VALMETO_API_BASE", BaseAddress);
+    }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public async Task InitializeAsync()

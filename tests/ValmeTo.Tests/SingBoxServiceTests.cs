@@ -27,15 +27,6 @@ public sealed class SingBoxServiceTests(RabbitStub stub) : IDisposable
 
     private static string ConfigFor(string link) => VlessConfigBuilder.BuildSingBoxConfig(VlessConfigBuilder.Parse(link));
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
@@ -78,7 +69,7 @@ public sealed class SingBoxServiceTests(RabbitStub stub) : IDisposable
     {
         Watch();
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            _service.ConnectAsync(ConfigFor($"vless://id@127.0.0.1:{FreePort()}"), _timeout.Token));
+            _service.ConnectAsync(ConfigFor($"vless://id@127.0.0.1:{RabbitStub.FreePort()}"), _timeout.Token));
         Assert.StartsWith("代理联网验证失败：", error.Message);
         Assert.Contains("127.0.0.1", error.Message);
         Assert.False(_service.IsConnected);
