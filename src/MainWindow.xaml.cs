@@ -272,11 +272,12 @@ public partial class MainWindow : Window
             SetBusy(true);
             var message = await _api.ResetPasswordAsync(email, code, password);
             // The reset only changes the password; the user is sent back to the login pane with
-            // the email filled in and the password box cleared.
+            // the email filled in and the password box cleared. The pane is switched first
+            // because SetAuthMode clears the message.
+            SetAuthMode("login");
             AuthMessageText.Text = message + "，请重新登录。";
             EmailBox.Text = email;
             PasswordBox.Password = "";
-            SetAuthMode("login");
         }
         catch (Exception ex)
         {
