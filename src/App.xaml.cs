@@ -39,11 +39,10 @@ public partial class App : Application
             _restoreEvent = null;
         }
 
-        bool createdNew;
         // Requesting initial ownership means that when createdNew is true, this process holds the
         // mutex until exit. When it is false, ownership is not held, and _ownsMutex records that
         // for OnExit.
-        _instanceMutex = new Mutex(initiallyOwned: true, MutexName, out createdNew);
+        _instanceMutex = new Mutex(initiallyOwned: true, MutexName, out var createdNew);
         _ownsMutex = createdNew;
         if (!createdNew)
         {
@@ -80,7 +79,7 @@ public partial class App : Application
             if (signalled != 0 || token.IsCancellationRequested) return;
             // BeginInvoke queues the restore without blocking this thread, so the loop is waiting
             // again at once.
-            base.Dispatcher.BeginInvoke(new Action(() =>
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (Application.Current.MainWindow is MainWindow m)
                 {

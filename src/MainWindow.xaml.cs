@@ -340,25 +340,22 @@ public partial class MainWindow : Window
             SetBusy(true);
             HomeMessageText.Text = "正在同步后台套餐…";
             var previousOrderNo = _session.SelectedOrderNo;
-            var orders = await _api.GetOrdersAsync(_session.Token);
-            _orders = orders;
-            var attribution = await _api.GetAffiliateAttributionAsync(_session.Token);
-            _affiliateAttribution = attribution;
+            _orders = await _api.GetOrdersAsync(_session.Token);
+            _affiliateAttribution = await _api.GetAffiliateAttributionAsync(_session.Token);
             // Keeps the stored order only if the server still lists it and it is usable. Otherwise
             // it falls back to the first usable order, and if none is left it ends up with an
             // empty selection.
             var selected = _orders.FirstOrDefault(x => x.OrderNo.Equals(_session.SelectedOrderNo, StringComparison.OrdinalIgnoreCase) && x.IsUsable);
             selected ??= _orders.FirstOrDefault(x => x.IsUsable);
-            PlanInfo plan;
             if (selected != null)
             {
                 _session.SelectOrder(selected.OrderNo);
-                plan = _currentPlan = await _api.GetPlanAsync(_session.Token, selected.OrderNo);
+                _currentPlan = await _api.GetPlanAsync(_session.Token, selected.OrderNo);
             }
             else
             {
                 _session.SelectOrder("");
-                plan = _currentPlan = await _api.GetPlanAsync(_session.Token, null);
+                _currentPlan = await _api.GetPlanAsync(_session.Token, null);
             }
             // Compared against the order number read before the refresh, so a plan switch made on
             // the server while connected counts as a change and forces a disconnect below.
@@ -1636,26 +1633,23 @@ public partial class MainWindow : Window
 
     private Border EmptyState(string text)
     {
-        var border = new Border
+        return new Border
         {
             Background = Brush("#F8FAFD"), BorderBrush = Brush("#E7EBF2"), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(14), Padding = new Thickness(18), Margin = new Thickness(0, 0, 0, 10),
             Child = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("MutedBrush") }
         };
-        return border;
     }
 
     private Border StatusPill(string text, string color)
     {
-        var brush = Brush(color);
-        var border = new Border
+        return new Border
         {
             Background = BrushWithAlpha(color, 24), BorderBrush = BrushWithAlpha(color, 48),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12),
             Padding = new Thickness(10, 5, 10, 5), VerticalAlignment = VerticalAlignment.Center,
-            Child = new TextBlock { Text = text, Foreground = brush, FontSize = 12, FontWeight = FontWeights.SemiBold }
+            Child = new TextBlock { Text = text, Foreground = Brush(color), FontSize = 12, FontWeight = FontWeights.SemiBold }
         };
-        return border;
     }
 
     private static string FriendlyPlanName(string? raw, bool usable)
